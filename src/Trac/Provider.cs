@@ -780,7 +780,7 @@ namespace CaoProv.Edgewall.Trac
                     {
                         if(vntParam is string)
                             m_ticket.Comment = vntParam as string;
-                        TracAccess.TicketUpdate(m_ticket, m_notify);
+                        m_ticket = TracAccess.TicketUpdate(m_ticket, m_notify);
                         return null;
                     }
                 case "ATTACH":
