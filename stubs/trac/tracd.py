@@ -139,9 +139,9 @@ class Tickets:
         os.makedirs(folder, exist_ok=True)
         name = os.path.basename(filename)
         stem, ext = os.path.splitext(name)
-        for n in itertools.count(2):
-            if replace or not os.path.exists(os.path.join(folder, name)):
-                break
+        n = 1
+        while not replace and os.path.exists(os.path.join(folder, name)):
+            n += 1
             name = '%s.%d%s' % (stem, n, ext)
         with open(os.path.join(folder, name), 'wb') as f:
             f.write(data)
