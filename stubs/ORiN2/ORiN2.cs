@@ -203,9 +203,10 @@ namespace ORiN2.CAO.Provider.Utility
             foreach (var pair in (option ?? "").Split(','))
             {
                 var kv = pair.Split(new[] { '=' }, 2);
-                if (kv[0].Trim().Length > 0)
+                var key = kv[0].Trim();
+                if (key.Length > 0)
                 {
-                    m_options[kv[0].Trim()] = kv.Length == 2 ? kv[1].Trim() : "";
+                    m_options[key] = kv.Length == 2 ? kv[1].Trim() : "";
                 }
             }
         }
