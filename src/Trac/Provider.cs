@@ -301,6 +301,7 @@ namespace CaoProv.Edgewall.Trac
             {
                 attr.Add("_ts", ti.Attributes["_ts"]);
             }
+            ti.Where(x => !attr.ContainsKey(x.Key)).ToList().ForEach(x => attr.Add(x.Key, x.Value));
             var ary = proxy.TicketUpdate(ti.ID, ti.Comment, attr, notify);
             var ret = new Ticket(ary);
             return ret;
@@ -309,7 +310,7 @@ namespace CaoProv.Edgewall.Trac
         public static Ticket TicketUpdate(Ticket ti, bool notify, DateTime when)
         {
             var proxy = CreateProxy();
-            var ary = proxy.TicketUpdate(ti.ID, ti.Comment, ti.Attributes, notify, when);
+            var ary = proxy.TicketUpdate(ti.ID, ti.Comment, ti.Attributes, notify, "", when);
             var ret = new Ticket(ary);
             return ret;
         }
@@ -387,9 +388,9 @@ namespace CaoProv.Edgewall.Trac
                 return st;
             }
         }
-        public string Comment { get { return Utility.SafeToString(this["comment"], null); } set { this["comment"] = value; } }
-        public string Summary { get { return Utility.SafeToString(this["summary"], null); } }
-        public string Description { get { return Utility.SafeToString(this["description"], null); } }
+        public string Comment { get { return Utility.SafeToString(ContainsKey("comment") ? this["comment"] : null, null); } set { this["comment"] = value; } }
+        public string Summary { get { return Utility.SafeToString(ContainsKey("summary") ? this["summary"] : null, null); } }
+        public string Description { get { return Utility.SafeToString(ContainsKey("description") ? this["description"] : null, null); } }
 
         #region iDictionary
         public void Add(string key, object value)

@@ -108,6 +108,10 @@ namespace CaoProv.Edgewall.Trac.Tests
             var ticket = Read((int)file.ID);
             Assert.Equal("Gripper slips", ticket.Summary);
             Assert.Equal("a=b", ticket.Description);
+            file = Connect().AddFile("Ticket", "");
+            file.Execute("SET", "summary=No description");
+            file.Execute("CREATE", null);
+            Assert.Equal("No description", Read((int)file.ID).Summary);
         }
 
         [Fact]
@@ -117,8 +121,11 @@ namespace CaoProv.Edgewall.Trac.Tests
             var id = Create(controller, "Commented");
             var file = controller.AddFile("Ticket", "ID=" + id);
             file.Execute("UPDATE", "first look");
+            file.Execute("SET", "priority=major");
             file.Execute("UPDATE", "second look");
             Assert.Equal(new[] { "first look", "second look" }, Changes(id, "comment"));
+            Assert.Equal("major", Read(id)["priority"]);
+            file.Execute("UPDATE", null);
         }
 
         [Fact]
@@ -175,6 +182,7 @@ namespace CaoProv.Edgewall.Trac.Tests
             created.Comment = "done";
             TracAccess.TicketUpdate(created, "resolve");
             Assert.Equal("closed", Read(id)["status"]);
+            Assert.Equal(when.AddDays(1), TracAccess.TicketUpdate(Read(id), false, when.AddDays(1))["changetime"]);
             Assert.Equal(0, TracAccess.TicketDelete(id));
             Assert.ThrowsAny<Exception>(() => TracAccess.TicketGet(id));
         }

@@ -33,7 +33,7 @@ namespace CaoProv.Edgewall.Trac
         Object[] TicketUpdate(Int32 id, string comment, XmlRpcStruct attrs, bool notify);
 
         [XmlRpcMethod("ticket.update")]
-        Object[] TicketUpdate(Int32 id, string comment, XmlRpcStruct attrs, bool notify, DateTime when);
+        Object[] TicketUpdate(Int32 id, string comment, XmlRpcStruct attrs, bool notify, string author, DateTime when);
 
         [XmlRpcMethod("ticket.putAttachment")]
         String TicketPutAttachment(Int32 id, String fileName, string description, Byte[] data, Boolean replace);
