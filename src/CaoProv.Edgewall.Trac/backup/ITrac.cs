@@ -12,10 +12,10 @@ namespace CaoProv.Edgewall.Trac
         Int32 TicketCreate(string summary, string desc, XmlRpcStruct attrs);
 
         [XmlRpcMethod("ticket.create")]
-        Int32 TicketCreate(string summary, string desc, XmlRpcStruct attrs, Boolean botiry);
+        Int32 TicketCreate(string summary, string desc, XmlRpcStruct attrs, Boolean notify);
         
         [XmlRpcMethod("ticket.create")]
-        Int32 TicketCreate(string summary, string desc, XmlRpcStruct attrs, Boolean botiry, DateTime when);
+        Int32 TicketCreate(string summary, string desc, XmlRpcStruct attrs, Boolean notify, DateTime when);
 
         [XmlRpcMethod("ticket.update")]
         Object[] TicketUpdate(Int32 id, string comment, XmlRpcStruct attrs);
